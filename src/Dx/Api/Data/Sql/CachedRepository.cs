@@ -59,8 +59,8 @@ public class CachedRepository<T> : IEntityRepository<T> where T : Entity
 	public async Task<T> Insert(T entity, string userId)
 	{
 		var result = await _innerRepository.Insert(entity, userId);
-		// Removes only the unfiltered list key; parameterised, paged, by-id and custom entries
-		// stay until their TTL ends.
+		// Removes the unfiltered list key, and on Update and Delete the entity's by-id key;
+		// parameterised, paged and custom entries stay until their TTL ends.
 		InvalidateCache(userId);
 		return result;
 	}
@@ -76,6 +76,7 @@ public class CachedRepository<T> : IEntityRepository<T> where T : Entity
 	{
 		var result = await _innerRepository.Update(entity, userId);
 		InvalidateCache(userId);
+		_cache.Remove($"{ScopedKey(userId)}:{entity.Id}");
 		return result;
 	}
 
@@ -85,6 +86,7 @@ public class CachedRepository<T> : IEntityRepository<T> where T : Entity
 		if (result)
 		{
 			InvalidateCache(userId);
+			_cache.Remove($"{ScopedKey(userId)}:{id}");
 		}
 		return result;
 	}

@@ -226,7 +226,7 @@ public sealed class SqlServerStandIn : IDisposable
                 {
                     if (Is(p.Name, "ContinuationToken"))
                         keys.Add((id, p.Value));
-                    else if (p.Name.EndsWith("Token") && table.Columns.Any(c => Is(c + "Token", p.Name)))
+                    else if (table.Columns.Any(c => Is(c + "Token", p.Name)))
                         keys.Add((Column(p.Name[..^5]), p.Value));
                     else
                         filters.Add(p);

@@ -1,5 +1,6 @@
 using Dx.Api.Data;
 using Dx.Api.Data.Sql;
+using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Caching.Memory;
 
 namespace Dx.Api.Tests;
@@ -18,7 +19,7 @@ public class CachedRepositoryTests
         await inner.Insert(new Patient { Name = "Dee" }, "u1");
         TenantContext.CurrentTenant = "tenant1";
 
-        var ann = await cached.Insert(new Patient { Name = "Ann" }, "u1");
+        var ann = await cached.Insert(new Patient { Name = "Ann", Ward = "A" }, "u1");
         Assert.Single(await cached.Get("u1"));
         await inner.Insert(new Patient { Name = "Bob" }, "u1");
         Assert.Single(await cached.Get("u1"));
@@ -26,11 +27,18 @@ public class CachedRepositoryTests
         Assert.Equal(3, (await cached.Get("u1")).Count);
 
         Assert.Equal("Ann", (await cached.GetById(ann.Id, "u1")).Name);
+        Assert.Equal("Ann", (await cached.GetById(ann.Id, "u2")).Name);
+        Assert.Equal("Ann", Assert.Single(await cached.Get("u1", new SqlParameter("@Ward", "A"))).Name);
+        Assert.Equal("Ann", (await cached.Get("u1", 2)).Entities[0].Name);
         ann.Name = "Anna";
         await cached.Update(ann, "u1");
         Assert.Equal("Anna", (await cached.GetById(ann.Id, "u1")).Name);
+        Assert.Equal("Anna", (await cached.GetById(ann.Id, "u2")).Name);
+        Assert.Equal("Anna", Assert.Single(await cached.Get("u1", new SqlParameter("@Ward", "A"))).Name);
         Assert.True(await cached.Delete(ann.Id, "u1"));
         Assert.Null(await cached.GetById(ann.Id, "u1"));
+        Assert.Null(await cached.GetById(ann.Id, "u2"));
+        Assert.Equal("Bob", (await cached.Get("u1", 2)).Entities[0].Name);
 
         TenantContext.CurrentTenant = "tenant2";
         Assert.Equal("Dee", Assert.Single(await cached.Get("u1")).Name);

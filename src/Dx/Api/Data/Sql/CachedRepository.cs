@@ -59,8 +59,8 @@ public class CachedRepository<T> : IEntityRepository<T> where T : Entity
 	public async Task<T> Insert(T entity, string userId)
 	{
 		var result = await _innerRepository.Insert(entity, userId);
-		// Removes the unfiltered list key, and on Update and Delete the entity's by-id key;
-		// parameterised, paged and custom entries stay until their TTL ends.
+		// Starts a new generation for the tenant, so every user's list, by-id, parameterised and
+		// paged entries are dropped; custom entries stay until their TTL ends.
 		InvalidateCache(userId);
 		return result;
 	}
@@ -76,7 +76,6 @@ public class CachedRepository<T> : IEntityRepository<T> where T : Entity
 	{
 		var result = await _innerRepository.Update(entity, userId);
 		InvalidateCache(userId);
-		_cache.Remove($"{ScopedKey(userId)}:{entity.Id}");
 		return result;
 	}
 
@@ -86,7 +85,6 @@ public class CachedRepository<T> : IEntityRepository<T> where T : Entity
 		if (result)
 		{
 			InvalidateCache(userId);
-			_cache.Remove($"{ScopedKey(userId)}:{id}");
 		}
 		return result;
 	}
@@ -139,12 +137,14 @@ public class CachedRepository<T> : IEntityRepository<T> where T : Entity
 		return updatedEntities;
 	}
 
-	private void InvalidateCache(string userId) => _cache.Remove(ScopedKey(userId));
+	private void InvalidateCache(string userId) => _cache.Set(GenerationKey, Guid.NewGuid());
+
+	private string GenerationKey => $"{_cacheKey}:{TenantContext.CurrentTenant}_generation";
 
 	/// <summary>
-	/// Example: "Dx.Api.Domain.Patient:acme:u1" for tenant acme and user u1.
+	/// Example: "Dx.Api.Domain.Patient:acme:{generation}:u1" for tenant acme and user u1.
 	/// </summary>
-	private string ScopedKey(string userId) => $"{_cacheKey}:{TenantContext.CurrentTenant}:{userId}";
+	private string ScopedKey(string userId) => $"{_cacheKey}:{TenantContext.CurrentTenant}:{_cache.GetOrCreate(GenerationKey, _ => Guid.NewGuid())}:{userId}";
 
 	/// <summary>
 	/// Null and empty arrays both give "noparams".

@@ -24,7 +24,7 @@ public class OAuthAccessToken
 	[JsonProperty("id_token")]
 	public string IdToken { get; set; }
 
-	[JsonProperty("notbeforepolicy")]
+	[JsonProperty("not-before-policy")]
 	public int NotBeforePolicy { get; set; }
 
 	[JsonProperty("session_state")]

@@ -9,7 +9,7 @@ public class OAuthAccessTokenTests
     {
         var token = JsonConvert.DeserializeObject<OAuthAccessToken>("""
             {"access_token":"at","expires_in":300,"refresh_expires_in":1800,"refresh_token":"rt",
-             "token_type":"Bearer","id_token":"it","notbeforepolicy":7,"session_state":"ss","scope":"openid"}
+             "token_type":"Bearer","id_token":"it","not-before-policy":7,"session_state":"ss","scope":"openid"}
             """);
 
         Assert.Equal(("at", 300, 1800, "rt", "Bearer"), (token.AccessToken, token.ExpiresIn, token.RefreshExpiresIn, token.RefreshToken, token.TokenType));

@@ -98,8 +98,7 @@ public class EntityRepository<T> : IEntityRepository<T> where T : Entity
         var dt = await ExecuteQueryAsync($"dbo.usp_{_entityName}_Delete", userId, new SqlParameter("@ID", id));
         // Success means the procedure returned at least one row; a procedure returning nothing
         // reports false even if it deleted.
-        var row = dt.Rows.Count > 0;
-        return row;
+        return dt.Rows.Count > 0;
     }
 	
     public async Task<List<T>> Get(string userId)
@@ -112,8 +111,7 @@ public class EntityRepository<T> : IEntityRepository<T> where T : Entity
     {
         // Same _Get procedure as the list read, distinguished only by @ID.
         var dt = await ExecuteQueryAsync($"dbo.usp_{_entityName}_Get", userId, new SqlParameter("@ID", id));
-        T? row = dt.Rows.Count == 0 ? null : ReadRow(dt.Rows[0]);
-        return row;
+        return dt.Rows.Count == 0 ? null : ReadRow(dt.Rows[0]);
     }
 
     public async Task<List<T>> Get(string userId, params SqlParameter[] parameters)
@@ -168,7 +166,7 @@ public class EntityRepository<T> : IEntityRepository<T> where T : Entity
         };
 
         if (parameters != null)
-            cmd.Parameters.AddRange(parameters.ToArray());
+            cmd.Parameters.AddRange(parameters);
 
         await conn.OpenAsync();
         using var reader = await cmd.ExecuteReaderAsync();
@@ -189,7 +187,7 @@ public class EntityRepository<T> : IEntityRepository<T> where T : Entity
     private static List<T> ReadRows(DataTable dataTable)
     {
         var results = new List<T>();
-        foreach (System.Data.DataRow row in dataTable.Rows)
+        foreach (DataRow row in dataTable.Rows)
         {
             var item = (T)Activator.CreateInstance(typeof(T));
             item.MapFromDataRow(row);

@@ -29,9 +29,9 @@ public class EntityRepository<T> : IEntityRepository<T> where T : Entity
     {
         get
         {
-            var currentOrg = TenantContext.CurrentTenant ?? throw new Exception("Tenant not resolved yet.");
+            var currentTenant = TenantContext.CurrentTenant ?? throw new Exception("Tenant not resolved yet.");
             // An unknown tenant throws KeyNotFoundException here.
-            return _tenants[TenantContext.CurrentTenant].Database;
+            return _tenants[currentTenant].Database;
         }
     }
 
@@ -142,7 +142,7 @@ public class EntityRepository<T> : IEntityRepository<T> where T : Entity
         // Throws if parameters is null, unlike InsertRange and ExecuteCustom which check.
         p.AddRange(parameters);
         var dts = await ExecuteCustom("dbo.usp_" + _entityName + "_GetPaged", p.ToArray());
-        var dt = ReadRows(dts[0]);
+        var entities = ReadRows(dts[0]);
         var next = false;
         // A second result set with a HasMoreData column drives the next token; without it paging
         // stops after this page.
@@ -152,8 +152,8 @@ public class EntityRepository<T> : IEntityRepository<T> where T : Entity
         }
         // Token is built from the last row returned, so an empty first result set with HasMoreData
         // true throws here.
-        var nextContinuationToken = next ? ContinuationTokenHelper.CreateToken(dt.Last()) : null;
-        return (dt, nextContinuationToken);
+        var nextContinuationToken = next ? ContinuationTokenHelper.CreateToken(entities.Last()) : null;
+        return (entities, nextContinuationToken);
     }
 
     public async Task<List<DataTable>> ExecuteCustom(string storedProc, params SqlParameter[] parameters)
@@ -278,8 +278,8 @@ public class EntityRepository<T> : IEntityRepository<T> where T : Entity
 
         await conn.OpenAsync();
         using var reader = await cmd.ExecuteReaderAsync();
-        var insertedRecordTable = new DataTable();
-        insertedRecordTable.Load(reader);
-        return ReadRows(insertedRecordTable);
+        var updatedRecordTable = new DataTable();
+        updatedRecordTable.Load(reader);
+        return ReadRows(updatedRecordTable);
     }
 }

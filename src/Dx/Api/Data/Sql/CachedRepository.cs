@@ -61,21 +61,21 @@ public class CachedRepository<T> : IEntityRepository<T> where T : Entity
 		var result = await _innerRepository.Insert(entity, userId);
 		// Starts a new generation for the tenant, so every user's list, by-id, parameterised and
 		// paged entries are dropped; custom entries stay until their TTL ends.
-		InvalidateCache(userId);
+		InvalidateCache();
 		return result;
 	}
 
 	public async Task<List<T>> InsertRange(List<T> entities, string userId, string tvpName, params SqlParameter[] parameters)
 	{
 		var insertedEntities = await _innerRepository.InsertRange(entities, userId, tvpName, parameters);
-		InvalidateCache(userId);
+		InvalidateCache();
 		return insertedEntities;
 	}
 
 	public async Task<T> Update(T entity, string userId)
 	{
 		var result = await _innerRepository.Update(entity, userId);
-		InvalidateCache(userId);
+		InvalidateCache();
 		return result;
 	}
 
@@ -84,7 +84,7 @@ public class CachedRepository<T> : IEntityRepository<T> where T : Entity
 		var result = await _innerRepository.Delete(id, userId);
 		if (result)
 		{
-			InvalidateCache(userId);
+			InvalidateCache();
 		}
 		return result;
 	}
@@ -133,11 +133,11 @@ public class CachedRepository<T> : IEntityRepository<T> where T : Entity
 	public async Task<List<T>> UpdateRange(List<T> entities, string userId, string tvpName, params SqlParameter[] parameters)
 	{
 		var updatedEntities = await _innerRepository.UpdateRange(entities, userId, tvpName, parameters);
-		InvalidateCache(userId);
+		InvalidateCache();
 		return updatedEntities;
 	}
 
-	private void InvalidateCache(string userId) => _cache.Set(GenerationKey, Guid.NewGuid());
+	private void InvalidateCache() => _cache.Set(GenerationKey, Guid.NewGuid());
 
 	private string GenerationKey => $"{_cacheKey}:{TenantContext.CurrentTenant}_generation";
 
